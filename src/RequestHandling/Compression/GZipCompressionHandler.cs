@@ -1,0 +1,45 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+
+namespace Taxation.Gateway.Agent.RequestHandling.Compression
+{
+    /// <summary>
+    /// Unknown level names fall back to Fastest. Parsing is case-sensitive, so "optimal" also gives
+    /// Fastest.
+    /// </summary>
+    public class GZipCompressionHandler : ICompressionHandler, IDisposable
+    {
+        public const string CompressionName = "gzip";
+        private readonly string compressionLevel;
+        private Stream? stream;
+
+        public GZipCompressionHandler(AgentSettings settings)
+        {
+            compressionLevel = settings.CompressionLevel;
+        }
+
+        public void AdjustHeaders(List<KeyValuePair<string, string?>> headers)
+        {
+            headers.Add(new KeyValuePair<string, string?>("Content-Encoding", CompressionName));
+        }
+
+        public Stream GetCompressedStream(Stream stream)
+        {
+            if (!Enum.TryParse(compressionLevel, out CompressionLevel level))
+            {
+                level = CompressionLevel.Fastest;
+            }
+            // leaveOpen is true, so Dispose ends the compressed data without closing the target
+            // stream.
+            this.stream = new GZipStream(stream, level, true);
+            return this.stream;
+        }
+
+        public void Dispose()
+        {
+            stream?.Dispose();
+        }
+    }
+}
