@@ -146,12 +146,10 @@ namespace Taxation.Gateway.Agent.RequestHandling
                     string name;
                     if (qValue.IsEmpty)
                     {
-                        // If nothing matches but the client accepts "*", the configured algorithm
-                        // is used only when exactly one is configured. None configured gives no
-                        // compression, and SingleOrDefault throws when more than one is
-                        // configured.
+                        // If nothing matches but the client accepts "*", the first configured
+                        // algorithm is used. None configured gives no compression.
                         name = valueList.AcceptWildcard
-                            ? settings.CompressionAlgorithms.SingleOrDefault() ?? string.Empty
+                            ? settings.CompressionAlgorithms.FirstOrDefault() ?? string.Empty
                             : string.Empty;
                     }
                     else

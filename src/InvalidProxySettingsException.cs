@@ -1,0 +1,11 @@
+using System;
+
+namespace Taxation.Gateway.Agent
+{
+    public class InvalidProxySettingsException : Exception
+    {
+        public InvalidProxySettingsException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Taxation.Gateway.Agent.Pages
+{
+    public enum AuthenticationType
+    {
+        Windows,
+        SqlServer
+    }
+}

@@ -1,0 +1,4 @@
+namespace Taxation.Gateway.Agent.RequestHandling.Compression
+{
+    public delegate ICompressionHandler CompressionHandlerFactory(string acceptEncoding);
+}
