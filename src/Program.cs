@@ -52,7 +52,12 @@ namespace Taxation.Gateway.Agent
             builder.Configuration.AddJsonFile(Path.Join(configurationFolder, "agent.json"), optional: false, reloadOnChange: false);
             builder.Host.UseSerilog();
             builder.Host.UseServiceProviderFactory(new AutofacServiceProviderFactory());
-            builder.Services.AddRazorPages();
+            builder.Services.AddRazorPages().AddMvcOptions(options =>
+            {
+                options.ModelValidatorProviders.Add(new FluentValidationModelValidatorProvider());
+                // The validators decide what is required.
+                options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true;
+            });
             builder.Services.ConfigureHttpClientDefaults(client => client.ConfigurePrimaryHttpMessageHandler(
                 services => new HttpClientHandler { Proxy = services.GetRequiredService<IWebProxy>() }));
             builder.Host.ConfigureContainer<ContainerBuilder>(container =>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading.Tasks;
 using Autofac;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -20,6 +21,12 @@ namespace Taxation.Gateway.Agent.Tests
     public class AgentFactory : WebApplicationFactory<Program>
     {
         private readonly Dictionary<string, string> settings;
+
+        static AgentFactory()
+        {
+            // Each run starts without the data sources of the runs before it.
+            File.Delete(Path.Join(AppContext.BaseDirectory, "Configuration", "datasources.json"));
+        }
 
         public AgentFactory(Dictionary<string, string> settings = null)
         {

@@ -23,7 +23,7 @@ namespace Taxation.Gateway.Agent.Tests
 
         public AgentFactory Agent { get; } = new AgentFactory();
 
-        public ResultReceiver Receiver { get; } = new ResultReceiver();
+        public FakeGateway Gateway { get; } = new FakeGateway();
 
         public string Folder { get; }
 
@@ -43,14 +43,14 @@ namespace Taxation.Gateway.Agent.Tests
             return dataSource;
         }
 
-        public static async Task<List<Part>> Send(AgentFactory agent, ResultReceiver receiver, string type, object instructions, Guid dataSourceId, string acceptEncoding = null)
+        public static async Task<List<Part>> Send(AgentFactory agent, FakeGateway gateway, string type, object instructions, Guid dataSourceId, string acceptEncoding = null)
         {
-            Request request = NewRequest(receiver, type, instructions, dataSourceId, acceptEncoding);
+            Request request = NewRequest(gateway, type, instructions, dataSourceId, acceptEncoding);
             await agent.Listener.RequestReceived(request);
-            return await receiver.WaitFor(request.Id);
+            return await gateway.WaitFor(request.Id);
         }
 
-        public static Request NewRequest(ResultReceiver receiver, string type, object instructions, Guid dataSourceId, string acceptEncoding = null)
+        public static Request NewRequest(FakeGateway gateway, string type, object instructions, Guid dataSourceId, string acceptEncoding = null)
         {
             string id = Guid.NewGuid().ToString();
             return new Request
@@ -59,7 +59,7 @@ namespace Taxation.Gateway.Agent.Tests
                 Type = type,
                 DataSourceId = dataSourceId,
                 CorrelationId = "c-" + id,
-                ResponsePostUrl = receiver.Url + id,
+                ResponsePostUrl = gateway.Url + id,
                 AcceptEncoding = acceptEncoding,
                 Instructions = JsonConvert.SerializeObject(instructions)
             };
@@ -67,7 +67,7 @@ namespace Taxation.Gateway.Agent.Tests
 
         public async ValueTask DisposeAsync()
         {
-            await this.Receiver.DisposeAsync();
+            await this.Gateway.DisposeAsync();
             await this.Agent.DisposeAsync();
             Directory.Delete(this.Folder, true);
         }
@@ -84,7 +84,7 @@ namespace Taxation.Gateway.Agent.Tests
 
         private Task<List<Part>> Send(string type, object instructions, string acceptEncoding = null, Guid? dataSourceId = null)
         {
-            return RequestJobFixture.Send(this.fixture.Agent, this.fixture.Receiver, type, instructions, dataSourceId ?? this.fixture.DataSource.PairingKey, acceptEncoding);
+            return RequestJobFixture.Send(this.fixture.Agent, this.fixture.Gateway, type, instructions, dataSourceId ?? this.fixture.DataSource.PairingKey, acceptEncoding);
         }
 
         [Fact]
@@ -155,13 +155,13 @@ namespace Taxation.Gateway.Agent.Tests
         public async Task CancellationStopsARunningRequestThatExistsUntilItEnds()
         {
             var agent = this.fixture.Agent;
-            Request request = RequestJobFixture.NewRequest(this.fixture.Receiver, "file", new { ExecutionType = "read", Path = "/dev/zero" }, this.fixture.DataSource.PairingKey, "gzip");
+            Request request = RequestJobFixture.NewRequest(this.fixture.Gateway, "file", new { ExecutionType = "read", Path = "/dev/zero" }, this.fixture.DataSource.PairingKey, "gzip");
             await agent.Listener.RequestReceived(request);
             Assert.True(await this.Exists(request.Id));
 
             agent.Listener.CancellationRequestReceived(new CancellationRequest { Id = request.Id, CorrelationId = request.CorrelationId });
 
-            Part part = Assert.Single(await this.fixture.Receiver.WaitFor(request.Id));
+            Part part = Assert.Single(await this.fixture.Gateway.WaitFor(request.Id));
             Assert.Equal("error", part.Name);
             for (int i = 0; i < 50 && await this.Exists(request.Id); i++)
             {
@@ -186,7 +186,7 @@ namespace Taxation.Gateway.Agent.Tests
             Assert.IsType<IntermediateFileHttpClientResultSender>(agent.Resolve<IResultSender>());
             DataSource dataSource = RequestJobFixture.AddDataSource(agent, this.fixture.Folder);
 
-            List<Part> parts = await RequestJobFixture.Send(agent, this.fixture.Receiver, "file", new { ExecutionType = "read", Path = Path.Join(this.fixture.Folder, "a.txt") }, dataSource.PairingKey, "deflate");
+            List<Part> parts = await RequestJobFixture.Send(agent, this.fixture.Gateway, "file", new { ExecutionType = "read", Path = Path.Join(this.fixture.Folder, "a.txt") }, dataSource.PairingKey, "deflate");
 
             Assert.Equal(("file", "deflate", "hello"), (parts.Single().Name, parts.Single().ContentEncoding, parts.Single().Body));
         }

@@ -17,15 +17,16 @@ namespace Taxation.Gateway.Agent.Tests
     public record Part(string Name, string ContentType, string ContentEncoding, string Body);
 
     /// <summary>
-    /// Takes the agent's result posts at /results/{id} and decodes their parts. A post whose body
-    /// breaks off is dropped, as the agent then posts its error.
+    /// The gateway's side for the agent's tests: takes the result posts at /results/{id} and
+    /// decodes their parts (a post whose body breaks off is dropped, as the agent then posts its
+    /// error), and answers the data source API with keys kept in memory.
     /// </summary>
-    public sealed class ResultReceiver : IAsyncDisposable
+    public sealed class FakeGateway : IAsyncDisposable
     {
         private readonly WebApplication app;
         private readonly ConcurrentDictionary<string, TaskCompletionSource<List<Part>>> results = new ConcurrentDictionary<string, TaskCompletionSource<List<Part>>>();
 
-        public ResultReceiver()
+        public FakeGateway()
         {
             this.app = WebApplication.Create(new[] { "--urls", "http://127.0.0.1:0" });
             this.app.MapPost("/results/{id}", async (string id, HttpRequest request) =>
@@ -59,13 +60,25 @@ namespace Taxation.Gateway.Agent.Tests
                 this.Result(id).TrySetResult(parts);
                 return Results.Ok();
             });
+            this.app.MapPost("/api/agents/{agentId}/datasources", () =>
+            {
+                Guid key = Guid.NewGuid();
+                this.Keys[key] = true;
+                return Results.Json(key);
+            });
+            this.app.MapDelete("/api/agents/{agentId}/datasources/{key}", (Guid key) => this.Keys.TryRemove(key, out _) ? Results.Ok() : Results.NotFound());
+            this.app.MapGet("/api/agents/{agentId}/datasources/{key}/status", (Guid key) => this.Keys.ContainsKey(key) ? Results.Json("NotPaired") : Results.NotFound());
             this.app.StartAsync().GetAwaiter().GetResult();
-            this.Url = this.app.Services.GetService(typeof(IServer)) is IServer server
-                ? server.Features.Get<IServerAddressesFeature>().Addresses.First() + "/results/"
+            this.BaseUrl = this.app.Services.GetService(typeof(IServer)) is IServer server
+                ? server.Features.Get<IServerAddressesFeature>().Addresses.First() + "/"
                 : throw new InvalidOperationException();
         }
 
-        public string Url { get; }
+        public string BaseUrl { get; }
+
+        public string Url => this.BaseUrl + "results/";
+
+        public ConcurrentDictionary<Guid, bool> Keys { get; } = new ConcurrentDictionary<Guid, bool>();
 
         public Task<List<Part>> WaitFor(string id)
         {
