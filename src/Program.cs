@@ -75,7 +75,6 @@ namespace Taxation.Gateway.Agent
             });
 
             var app = builder.Build();
-            app.UseStaticFiles();
             app.UseRouting();
             app.MapRazorPages();
             return app;

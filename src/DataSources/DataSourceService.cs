@@ -16,7 +16,7 @@ namespace Taxation.Gateway.Agent.DataSources
     /// </summary>
     public class DataSourceService : IDataSourceService
     {
-        private const string KeyContainerName = "ZendeNexCloudAgentKeyContainer";
+        private const string KeyContainerName = "AgentDataSourceKeyContainer";
         private readonly IHttpClientFactory httpClientFactory;
         private readonly AgentSettings agentSettings;
         private readonly string filePath;
