@@ -78,5 +78,23 @@ namespace Taxation.Gateway.Agent.Tests
             Assert.Equal((DataSourceStatus.DecryptFailed, null), (loaded.Status, loaded.Password));
             Assert.Equal("Secret#1", this.service.GetDataSource(kept.PairingKey).Password);
         }
+
+        [Fact]
+        public async Task GatewayCallsReportAnUnreachableGatewayAndAnUnknownKey()
+        {
+            var unreachable = new Dictionary<string, string> { ["Agent:GatewayUrl"] = "http://127.0.0.1:9/" };
+            await using (var agent = new AgentFactory(unreachable))
+            {
+                var e = Assert.Throws<GatewayServerCommunicationException>(() => agent.Resolve<IDataSourceService>().CreateDataSource());
+                Assert.Contains("http://127.0.0.1:9/", e.Message);
+            }
+
+            await using var gateway = new FakeGateway();
+            await using var paired = new AgentFactory(new Dictionary<string, string> { ["Agent:GatewayUrl"] = gateway.BaseUrl });
+            var service = paired.Resolve<IDataSourceService>();
+            Guid key = service.CreateDataSource();
+            Assert.Equal(DataSourceStatus.NotPaired, await service.GetDataSourceStatus(new DataSource { PairingKey = key }));
+            Assert.Equal(DataSourceStatus.Unknown, await service.GetDataSourceStatus(new DataSource { PairingKey = Guid.NewGuid() }));
+        }
     }
 }
