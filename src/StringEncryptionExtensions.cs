@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -14,6 +15,7 @@ namespace Taxation.Gateway.Agent
         private const int NonceSize = 12;
         private const int TagSize = 16;
         private static readonly object KeyLock = new object();
+        private static readonly ConcurrentDictionary<string, byte[]> Keys = new ConcurrentDictionary<string, byte[]>();
 
         public static string Encrypt(this string text, string keyContainerName)
         {
@@ -49,16 +51,20 @@ namespace Taxation.Gateway.Agent
 
         private static byte[] GetKey(string keyContainerName)
         {
-            string folder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
-            string keyPath = Path.Join(folder, keyContainerName + ".key");
-            lock (KeyLock)
+            // Read once per container; every data source load decrypts with it.
+            return Keys.GetOrAdd(keyContainerName, name =>
             {
-                if (!File.Exists(keyPath))
+                string folder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
+                string keyPath = Path.Join(folder, name + ".key");
+                lock (KeyLock)
                 {
-                    File.WriteAllBytes(keyPath, RandomNumberGenerator.GetBytes(32));
+                    if (!File.Exists(keyPath))
+                    {
+                        File.WriteAllBytes(keyPath, RandomNumberGenerator.GetBytes(32));
+                    }
+                    return File.ReadAllBytes(keyPath);
                 }
-                return File.ReadAllBytes(keyPath);
-            }
+            });
         }
     }
 }

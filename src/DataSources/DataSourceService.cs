@@ -43,7 +43,7 @@ namespace Taxation.Gateway.Agent.DataSources
         public bool IsNameUnique(string pairingKey, string name)
         {
             Guid.TryParse(pairingKey, out Guid key);
-            return !this.Load().Any(ds => ds.PairingKey != key && string.Equals(ds.Name, name, StringComparison.OrdinalIgnoreCase));
+            return !NameInUse(this.Load(), key, name);
         }
 
         public Guid CreateDataSource()
@@ -103,9 +103,14 @@ namespace Taxation.Gateway.Agent.DataSources
             return json == null ? DataSourceStatus.Unknown : JsonConvert.DeserializeObject<DataSourceStatus>(json);
         }
 
+        private static bool NameInUse(IEnumerable<DataSource> dataSources, Guid pairingKey, string name)
+        {
+            return dataSources.Any(ds => ds.PairingKey != pairingKey && string.Equals(ds.Name, name, StringComparison.OrdinalIgnoreCase));
+        }
+
         private void AssertNameUnique(List<DataSource> dataSources, DataSource dataSource)
         {
-            if (dataSources.Any(ds => ds.PairingKey != dataSource.PairingKey && string.Equals(ds.Name, dataSource.Name, StringComparison.OrdinalIgnoreCase)))
+            if (NameInUse(dataSources, dataSource.PairingKey, dataSource.Name))
             {
                 throw new DataSourceNameAlreadyInUseException($"The name '{dataSource.Name}' is already in use.");
             }

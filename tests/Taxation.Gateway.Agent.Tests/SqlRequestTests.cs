@@ -20,16 +20,22 @@ namespace Taxation.Gateway.Agent.Tests
         public SqlRequestTests(PageFixture fixture)
         {
             this.fixture = fixture;
-            this.dataSource = new DataSource
+            this.dataSource = this.AddDataSource(fixture.Host);
+        }
+
+        private DataSource AddDataSource(string host)
+        {
+            var dataSource = new DataSource
             {
                 PairingKey = Guid.NewGuid(),
                 Name = "sql " + Guid.NewGuid(),
-                Host = fixture.Host,
+                Host = host,
                 DefaultDatabase = "test",
                 Username = "agent",
                 Password = PageFixture.Password
             };
-            fixture.Agent.Resolve<IDataSourceService>().AddDataSource(this.dataSource);
+            this.fixture.Agent.Resolve<IDataSourceService>().AddDataSource(dataSource);
+            return dataSource;
         }
 
         private Task<List<Part>> Send(object instructions)
@@ -71,16 +77,7 @@ namespace Taxation.Gateway.Agent.Tests
         {
             // Its own pool (127.0.0.1), as SqlClient on Linux sends a synchronous command's
             // cancel only when the command's read returns, at its timeout.
-            var longRunning = new DataSource
-            {
-                PairingKey = Guid.NewGuid(),
-                Name = "long " + Guid.NewGuid(),
-                Host = "127.0.0.1," + this.fixture.SqlServer.Port,
-                DefaultDatabase = "test",
-                Username = "agent",
-                Password = PageFixture.Password
-            };
-            this.fixture.Agent.Resolve<IDataSourceService>().AddDataSource(longRunning);
+            DataSource longRunning = this.AddDataSource("127.0.0.1," + this.fixture.SqlServer.Port);
             Request request = RequestJobFixture.NewRequest(this.fixture.Gateway, "sql", new
             {
                 ExecutionType = "reader",
