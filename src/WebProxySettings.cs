@@ -1,6 +1,5 @@
 using System;
 using System.Net;
-using System.Web;
 using Newtonsoft.Json;
 using Taxation.Gateway.Agent;
 
@@ -81,7 +80,7 @@ namespace Taxation.Gateway.Agent
         public string GetProxyAddress()
         {
             // Returns the decrypted password in plain text; the result should not be logged.
-            var username = !string.IsNullOrWhiteSpace(Username) && !string.IsNullOrWhiteSpace(Password) ? $"{Username}:{Password.Decrypt(KeyContainerName)}@" : string.Empty;
+            var username = !string.IsNullOrWhiteSpace(Username) && !string.IsNullOrWhiteSpace(Password) ? $"{Uri.EscapeDataString(Username)}:{Uri.EscapeDataString(Password.Decrypt(KeyContainerName))}@" : string.Empty;
             var url = string.IsNullOrWhiteSpace(Url) ? string.Empty : Url;
             var port = !string.IsNullOrWhiteSpace(Port) ? ":" + Port : string.Empty;
             var schema = !string.IsNullOrWhiteSpace(Schema) ? Schema + "://" : string.Empty;
@@ -142,9 +141,8 @@ namespace Taxation.Gateway.Agent
         
         private void ParseCredentials()
         {
-            // Splits on every "@", so a password containing "@" gives more than two parts and only
-            // the first two are used.
-            var credsAndAddress = Url.Contains("@") ? Url.Split("@") : null;
+            // Splits on the last "@", as the host never holds one, so a password may contain "@".
+            var credsAndAddress = Url.Contains("@") ? new[] { Url.Substring(0, Url.LastIndexOf('@')), Url.Substring(Url.LastIndexOf('@') + 1) } : null;
 
             if (credsAndAddress == null)
             {
@@ -182,9 +180,9 @@ namespace Taxation.Gateway.Agent
             var username_password = credsAndAddress[0].Split(":");
             if (username_password.Length == 2)
             {
-                Username = HttpUtility.UrlEncode(username_password[0]);
-                Password = HttpUtility.UrlEncode(username_password[1]);
-                // Credentials are built from the URL-encoded values before encryption, because
+                Username = Uri.UnescapeDataString(username_password[0]);
+                Password = Uri.UnescapeDataString(username_password[1]);
+                // Credentials are built from the percent-decoded values before encryption, because
                 // Password is overwritten next.
                 Credentials = new NetworkCredential(Username, Password);
                 // From here on Password holds ciphertext, which SetCredentials and GetProxyAddress
@@ -237,7 +235,7 @@ namespace Taxation.Gateway.Agent
 
             if (!string.IsNullOrWhiteSpace(Username) && !string.IsNullOrWhiteSpace(Password))
             {
-                Credentials = new NetworkCredential(HttpUtility.UrlEncode(Username), HttpUtility.UrlEncode(Password.Decrypt(KeyContainerName)));
+                Credentials = new NetworkCredential(Username, Password.Decrypt(KeyContainerName));
             }
         }
         

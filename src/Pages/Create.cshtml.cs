@@ -64,6 +64,7 @@ namespace Taxation.Gateway.Agent.Pages
             catch (Exception e)
             {
                 ViewData["ErrorMessage"] = e.Message;
+                dataSourceService.RemoveDataSource(pairingKey).Wait();
                 return Page();
             }
         }

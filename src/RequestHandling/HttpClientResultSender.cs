@@ -26,7 +26,7 @@ namespace Taxation.Gateway.Agent.RequestHandling
             var client = httpClientFactory.CreateClient("responseClient");
             var multipartWriter = new MultipartWriter(writeResult, acceptEncoding, compressionHandlerFactory);
             // The boundary is quoted and must match the one MultipartWriter writes between parts.
-            var content = new PushStreamContent(multipartWriter.WriteParts, $"multipart/form-data; boundary=\"{multipartWriter.Boundary}\"");
+            using var content = new PushStreamContent(multipartWriter.WriteParts, $"multipart/form-data; boundary=\"{multipartWriter.Boundary}\"");
 
             // Null headerValues are treated as no extra headers.
             foreach (var header in headerValues ?? Enumerable.Empty<KeyValuePair<string, string>>())
@@ -36,7 +36,7 @@ namespace Taxation.Gateway.Agent.RequestHandling
 
             // The body is produced while sending, so writeResult runs inside this await and any
             // failure in it surfaces here.
-            var postResult = await client.PostAsync(url, content, cancellationToken).ConfigureAwait(false);
+            using var postResult = await client.PostAsync(url, content, cancellationToken).ConfigureAwait(false);
             postResult.EnsureSuccessStatusCode();
 
         }

@@ -143,7 +143,7 @@ namespace Taxation.Gateway.Agent.RequestHandling
 
                     // A fresh content object and a fresh read of the file per attempt, so a retry
                     // sends the body from its first byte.
-                    var content = new PushStreamContent(
+                    using var content = new PushStreamContent(
                         async webStream =>
                         {
                             using var fileStream = fileSystem.File.OpenRead(tempFilePath);
@@ -159,7 +159,7 @@ namespace Taxation.Gateway.Agent.RequestHandling
                         content.Headers.Add(kvp.Key, kvp.Value);
                     }
 
-                    var res = await http.PostAsync(url, content, ct).ConfigureAwait(false);
+                    using var res = await http.PostAsync(url, content, ct).ConfigureAwait(false);
                     // RequestUri may be null, which the retry log tolerates.
                     return new HttpResult(res.StatusCode, res.RequestMessage?.RequestUri);
                 }, cancellationToken);

@@ -164,7 +164,7 @@ namespace Taxation.Gateway.Agent.RequestHandling
                         return handlerBuilder(settings.CompressionLevel);
 
                     // Reached when the chosen name has no registered handler.
-                    throw new Exception($"Content-Encoding of type {qValue} can not be handled.");
+                    throw new Exception($"Content-Encoding of type {name} can not be handled.");
                 });
             })
             .InstancePerDependency();

@@ -208,6 +208,12 @@ namespace Taxation.Gateway.Agent.Tests
                 Assert.Contains(new KeyValuePair<string, string>("ProxySettings.Port", "8080"), fields);
                 Assert.Contains(new KeyValuePair<string, string>("ProxySettings.Username", "proxyuser"), fields);
                 Assert.Contains(new KeyValuePair<string, string>("ProxySettings.PasswordIsSet", "True"), fields);
+
+                // The next start builds its proxy from the saved file, with the password as typed.
+                await using var restarted = new AgentFactory();
+                var proxy = (WebProxy)restarted.Resolve<IWebProxy>();
+                NetworkCredential credential = proxy.Credentials.GetCredential(proxy.Address, "Basic");
+                Assert.Equal(("proxy.example", 8080, "proxyuser", "proxy#pw"), (proxy.Address.Host, proxy.Address.Port, credential.UserName, credential.Password));
             }
             finally
             {

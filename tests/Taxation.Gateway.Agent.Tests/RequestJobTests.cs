@@ -181,7 +181,8 @@ namespace Taxation.Gateway.Agent.Tests
         [Fact]
         public async Task FileBufferedSenderPostsTheResult()
         {
-            var settings = new Dictionary<string, string> { ["Agent:UseFileBuffer"] = "true" };
+            // A numeric level is a Brotli quality; deflate falls back to Fastest.
+            var settings = new Dictionary<string, string> { ["Agent:UseFileBuffer"] = "true", ["Agent:CompressionLevel"] = "5" };
             await using var agent = new AgentFactory(settings);
             Assert.IsType<IntermediateFileHttpClientResultSender>(agent.Resolve<IResultSender>());
             DataSource dataSource = RequestJobFixture.AddDataSource(agent, this.fixture.Folder);

@@ -52,7 +52,7 @@ namespace Taxation.Gateway.Agent.RequestHandling.Compression
                         return compressionHandler;
                     }
 
-                    throw new System.Exception(string.Format("Content-Encoding of type {0} can not be handled.", preferred));
+                    throw new System.Exception(string.Format("Content-Encoding of type {0} can not be handled.", compressionType));
                 });
             }).InstancePerDependency();
         }

@@ -6,8 +6,8 @@ using System.IO.Compression;
 namespace Taxation.Gateway.Agent.RequestHandling.Compression
 {
     /// <summary>
-    /// Unknown level names fall back to Fastest. Parsing is case-sensitive, so "optimal" also gives
-    /// Fastest.
+    /// Unknown level names and numbers fall back to Fastest. Parsing is case-sensitive, so
+    /// "optimal" also gives Fastest.
     /// </summary>
     public class GZipCompressionHandler : ICompressionHandler, IDisposable
     {
@@ -27,7 +27,7 @@ namespace Taxation.Gateway.Agent.RequestHandling.Compression
 
         public Stream GetCompressedStream(Stream stream)
         {
-            if (!Enum.TryParse(compressionLevel, out CompressionLevel level))
+            if (!Enum.TryParse(compressionLevel, out CompressionLevel level) || !Enum.IsDefined(level))
             {
                 level = CompressionLevel.Fastest;
             }
