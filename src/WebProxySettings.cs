@@ -142,7 +142,8 @@ namespace Taxation.Gateway.Agent
         private void ParseCredentials()
         {
             // Splits on the last "@", as the host never holds one, so a password may contain "@".
-            var credsAndAddress = Url.Contains("@") ? new[] { Url.Substring(0, Url.LastIndexOf('@')), Url.Substring(Url.LastIndexOf('@') + 1) } : null;
+            var lastAt = Url.LastIndexOf('@');
+            var credsAndAddress = lastAt >= 0 ? new[] { Url.Substring(0, lastAt), Url.Substring(lastAt + 1) } : null;
 
             if (credsAndAddress == null)
             {
