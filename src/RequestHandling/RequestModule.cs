@@ -74,7 +74,7 @@ namespace Taxation.Gateway.Agent.RequestHandling
                 return named => cc.ResolveNamed<IDbResponseWriter>(named);
             });
 
-            builder.RegisterType<SqlRenderResultSender>()
+            builder.RegisterType<SqlReaderResultSender>()
                 .Named<ISqlResultSender>("reader");
 
             builder.RegisterType<SqlNonQueryResultSender>()

@@ -12,12 +12,12 @@ namespace Taxation.Gateway.Agent.RequestHandling.Sql
     /// Streams every result set as two parts: the schema table as JSON, then the rows as CSV with
     /// no header line.
     /// </summary>
-    public class SqlRenderResultSender : ISqlResultSender
+    public class SqlReaderResultSender : ISqlResultSender
     {
         public const string ResultType = "reader";
         private readonly Func<string, IDbResponseWriter> getDbResponseWriterForType;
 
-        public SqlRenderResultSender(Func<string, IDbResponseWriter> getDbResponseWriterForType)
+        public SqlReaderResultSender(Func<string, IDbResponseWriter> getDbResponseWriterForType)
         {
             this.getDbResponseWriterForType = getDbResponseWriterForType;
         }
