@@ -75,32 +75,32 @@ namespace Taxation.Gateway.Agent.RequestHandling
             });
 
             builder.RegisterType<SqlReaderResultSender>()
-                .Named<ISqlResultSender>("reader");
+                .Named<ISqlResultSender>(SqlReaderResultSender.ResultType);
 
             builder.RegisterType<SqlNonQueryResultSender>()
-                .Named<ISqlResultSender>("nonquery");
+                .Named<ISqlResultSender>(SqlNonQueryResultSender.ResultType);
 
             builder.Register<Func<string, ISqlResultSender>>(c =>
             {
                 var cc = c.Resolve<IComponentContext>();
                 // A null or empty name defaults to "reader".
                 return named =>
-                    cc.TryResolveNamed(string.IsNullOrEmpty(named) ? "reader" : named, typeof(ISqlResultSender), out var handler)
+                    cc.TryResolveNamed(string.IsNullOrEmpty(named) ? SqlReaderResultSender.ResultType : named, typeof(ISqlResultSender), out var handler)
                         ? (ISqlResultSender)handler
                         : null;
             });
 
             builder.RegisterType<FileExistResultSender>()
-                .Named<IFileResultSender>("fileExist");
+                .Named<IFileResultSender>(FileExistResultSender.ResultType);
 
             builder.RegisterType<FileListResultSender>()
-                .Named<IFileResultSender>("list");
+                .Named<IFileResultSender>(FileListResultSender.ResultType);
 
             builder.RegisterType<FileReadResultSender>()
-                .Named<IFileResultSender>("read");
+                .Named<IFileResultSender>(FileReadResultSender.ResultType);
 
             builder.RegisterType<DirectoryExistResultSender>()
-                .Named<IFileResultSender>("directoryExist");
+                .Named<IFileResultSender>(DirectoryExistResultSender.ResultType);
 
             builder.Register<Func<string, IFileResultSender>>(c =>
             {
@@ -115,7 +115,7 @@ namespace Taxation.Gateway.Agent.RequestHandling
                 .As<IFilePermissionService>();
 
             builder.RegisterType<DataSourceNameResultSender>()
-                .Named<IInfoResultSender>("dataSourceName");
+                .Named<IInfoResultSender>(DataSourceNameResultSender.ResultType);
 
             builder.Register<Func<string, IInfoResultSender>>(c =>
             {
@@ -127,10 +127,10 @@ namespace Taxation.Gateway.Agent.RequestHandling
             });
 
             // Names are Content-Encoding tokens; the empty name means no compression.
-            builder.RegisterType<NoCompressionHandler>().Named<ICompressionHandler>("");
-            builder.RegisterType<DeflateCompressionHandler>().Named<ICompressionHandler>("deflate");
-            builder.RegisterType<GZipCompressionHandler>().Named<ICompressionHandler>("gzip");
-            builder.RegisterType<BrotliCompressionHandler>().Named<ICompressionHandler>("br");
+            builder.RegisterType<NoCompressionHandler>().Named<ICompressionHandler>(NoCompressionHandler.CompressionName);
+            builder.RegisterType<DeflateCompressionHandler>().Named<ICompressionHandler>(DeflateCompressionHandler.CompressionName);
+            builder.RegisterType<GZipCompressionHandler>().Named<ICompressionHandler>(GZipCompressionHandler.CompressionName);
+            builder.RegisterType<BrotliCompressionHandler>().Named<ICompressionHandler>(BrotliCompressionHandler.CompressionName);
 
             // A new factory on every resolve.
             builder.Register(context => {
