@@ -39,7 +39,8 @@ namespace Taxation.Gateway.Agent.RequestHandling
             var uri = new Uri(new Uri(settings.GatewayNotificationUrl), "agenthub");
 
             var version = Assembly.GetEntryAssembly().GetName().Version;
-            Log.Information("Configuring request hub via SignalR to '{url}'", uri); connection = new HubConnectionBuilder()
+            Log.Information("Configuring request hub via SignalR to '{url}'", uri);
+            connection = new HubConnectionBuilder()
                 .WithUrl(uri, options =>
                 {
                     // Identifies the agent and its entry assembly version on every connection.
@@ -163,10 +164,8 @@ namespace Taxation.Gateway.Agent.RequestHandling
 
         private int CreateJitter(int minAmount, int maxAmount)
         {
-            var seed = new Random();
             // The upper bound is exclusive.
-            var jitter = seed.Next(minAmount, maxAmount);
-            return jitter;
+            return new Random().Next(minAmount, maxAmount);
         }
 
         private async Task Connection_Closed(Exception arg)

@@ -32,19 +32,18 @@ namespace Taxation.Gateway.Agent.RequestHandling.File
 
             // Appends the shortest tail of ending that makes the string end with it. With "\",
             // "C:\a" gains one backslash and "C:\a\" is left unchanged.
-            string tmpStr = str;
 
             // special case is ensure one char is kept. Also useful for very simple substring comparisons
             for (int i = 0; i <= ending.Length; i++)
             {
-                string end = tmpStr + Right(ending, i);
+                string end = str + Right(ending, i);
                 if (end.EndsWith(ending))
                 {
                     return end;
                 }
             }
 
-            return tmpStr;
+            return str;
         }
 
         private static string Right(this string value, int length)

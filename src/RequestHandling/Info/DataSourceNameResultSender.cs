@@ -25,9 +25,7 @@ namespace Taxation.Gateway.Agent.RequestHandling.Info
             {
                 // Looked up inside the part callback, so a lookup failure surfaces while that part
                 // is being written.
-                DataSource dataSource = dataSourceService.GetDataSource(dataSourceId);
-                string name = dataSource.Name;
-                await streamWriter.WriteAsync(name);
+                await streamWriter.WriteAsync(dataSourceService.GetDataSource(dataSourceId).Name);
             });
         }
     }
