@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 using Newtonsoft.Json;
-using Taxation.Gateway.Agent;
 
 namespace Taxation.Gateway.Agent
 {
@@ -69,7 +68,7 @@ namespace Taxation.Gateway.Agent
         public override string ToString()
         {
             // Masks both username and password, so this is the form to log.
-            var username = !string.IsNullOrWhiteSpace(Username) && !string.IsNullOrWhiteSpace(Password) ? $"{"****"}:{"****"}@" : string.Empty;
+            var username = !string.IsNullOrWhiteSpace(Username) && !string.IsNullOrWhiteSpace(Password) ? "****:****@" : string.Empty;
             var url = string.IsNullOrWhiteSpace(Url) ? string.Empty : Url;
             var port = !string.IsNullOrWhiteSpace(Port) ? ":" + Port : string.Empty;
             var schema = !string.IsNullOrWhiteSpace(Schema) ? Schema + "://" : string.Empty;
@@ -112,7 +111,7 @@ namespace Taxation.Gateway.Agent
 
             // Port is already known to be non-blank here; only the integer check can fail. An
             // out-of-range value such as 70000 still passes.
-            if (!string.IsNullOrWhiteSpace(Port) && !int.TryParse(Port, out int port))
+            if (!string.IsNullOrWhiteSpace(Port) && !int.TryParse(Port, out _))
             {
                 throw new InvalidProxySettingsException("Invalid port provided: " + Port);
             }
@@ -178,11 +177,11 @@ namespace Taxation.Gateway.Agent
 
             // Credentials are read only from an exact "user:pass" pair; a username with no
             // password is ignored.
-            var username_password = credsAndAddress[0].Split(":");
-            if (username_password.Length == 2)
+            var usernamePassword = credsAndAddress[0].Split(":");
+            if (usernamePassword.Length == 2)
             {
-                Username = Uri.UnescapeDataString(username_password[0]);
-                Password = Uri.UnescapeDataString(username_password[1]);
+                Username = Uri.UnescapeDataString(usernamePassword[0]);
+                Password = Uri.UnescapeDataString(usernamePassword[1]);
                 // Credentials are built from the percent-decoded values before encryption, because
                 // Password is overwritten next.
                 Credentials = new NetworkCredential(Username, Password);
@@ -203,7 +202,7 @@ namespace Taxation.Gateway.Agent
                 var protocolSplit = uri.Split("://");
                 if (protocolSplit.Length == 2)
                 {
-                    uri = string.Join(":", protocolSplit[1]);
+                    uri = protocolSplit[1];
                     Schema = protocolSplit[0];
                 }
                 else

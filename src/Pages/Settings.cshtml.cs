@@ -113,8 +113,8 @@ namespace Taxation.Gateway.Agent.Pages
                     "urls", this.configuration.GetSection("urls").Value
                 }
                 };
-                string strToAppend = JsonConvert.SerializeObject(newJsonObj, Formatting.Indented);
-                System.IO.File.WriteAllText(configFilePath, strToAppend);
+                string settingsJson = JsonConvert.SerializeObject(newJsonObj, Formatting.Indented);
+                System.IO.File.WriteAllText(configFilePath, settingsJson);
                 Success = true;
                 ProxySettings.PasswordIsSet = !string.IsNullOrWhiteSpace(this.proxySettings.Password);
             }
