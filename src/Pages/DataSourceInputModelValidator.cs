@@ -93,7 +93,7 @@ namespace Taxation.Gateway.Agent.Pages
             }
             catch (Exception)
             {
-                context.AddFailure($"Could not connect to database.");
+                context.AddFailure("Could not connect to database.");
             }
         }
 

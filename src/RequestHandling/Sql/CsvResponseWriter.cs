@@ -17,7 +17,6 @@ namespace Taxation.Gateway.Agent.RequestHandling.Sql
             int numberOfRecords = 0;
 
             var csvWriter = new CsvWriter(writer, new Configuration{ CultureInfo = CultureInfo.InvariantCulture }, true);
-            csvWriter.Configuration.CultureInfo = CultureInfo.InvariantCulture;
 
             while (reader.Read())
             {
